@@ -34,6 +34,11 @@ namespace ConsoleApp1
                 client.BaseAddress = new Uri("https://ksef.mf.gov.pl/api/");
             }
 
+            // KSEF_API_URL points the client at another KSeF service, e.g. a local one.
+            string? apiUrl = Environment.GetEnvironmentVariable("KSEF_API_URL");
+            if (!string.IsNullOrEmpty(apiUrl))
+                client.BaseAddress = new Uri(apiUrl);
+
             // Add an Accept header for JSON format.
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
