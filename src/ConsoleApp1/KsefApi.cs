@@ -94,7 +94,7 @@ namespace ConsoleApp1
 
             invoiceReq.invoiceHash.hashSHA.algorithm = "SHA-256";
             invoiceReq.invoiceHash.hashSHA.encoding = "Base64";
-            invoiceReq.invoiceHash.hashSHA.value = tools.ComputeShaShort(invoiceFilePath);
+            invoiceReq.invoiceHash.hashSHA.value = tools.ComputeSha256(invoiceFilePath);
 
             string json = JsonSerializer.Serialize<InvoiceSendRequest>(invoiceReq);
 

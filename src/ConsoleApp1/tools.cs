@@ -7,11 +7,11 @@ namespace ConsoleApp1
     class tools
     {
 
-        public static string ComputeShaShort(string fileForShort)
+        public static string ComputeSha256(string filePath)
         {
             try
             {
-                FileStream fs = new FileStream(fileForShort, FileMode.Open);
+                FileStream fs = new FileStream(filePath, FileMode.Open);
                 fs.Position = 0;
 
                 SHA256 shaM = new SHA256Managed();
