@@ -49,8 +49,7 @@ namespace ConsoleApp1
 
             using HttpResponseMessage response = await client.GetAsync(string.Format("online/Session/Terminate?SessionToken={0}", sessionToken));
             response.EnsureSuccessStatusCode();
-            var res = JsonSerializer.Deserialize<SessionTerminateResponse>(await response.Content.ReadAsStringAsync());
-            return res;
+            return JsonSerializer.Deserialize<SessionTerminateResponse>(await response.Content.ReadAsStringAsync());
         }
 
         public string GetInitTokenXml(AuthorisationChallengeResponse authChallenge, string apiToken, string pemKeyFile, string NIP)
@@ -70,13 +69,11 @@ namespace ConsoleApp1
             string sResp = await response.Content.ReadAsStringAsync();
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
-                var res = JsonSerializer.Deserialize<InvoiceStatusResponse>(sResp);
-                return res;
+                return JsonSerializer.Deserialize<InvoiceStatusResponse>(sResp);
             }
             else
             {
-                var res = JsonSerializer.Deserialize<InvoiceStatusResponseException>(sResp);
-                return res;
+                return JsonSerializer.Deserialize<InvoiceStatusResponseException>(sResp);
             }
 
         }
@@ -106,8 +103,7 @@ namespace ConsoleApp1
 
             using HttpResponseMessage response = await client.PutAsync("online/Invoice/Send", requestContent);
             response.EnsureSuccessStatusCode();
-            var res = JsonSerializer.Deserialize<InvoiceSendResponse>(await response.Content.ReadAsStringAsync());
-            return res;
+            return JsonSerializer.Deserialize<InvoiceSendResponse>(await response.Content.ReadAsStringAsync());
         }
 
         public async Task<InitTokenResponse> InitTokenAsync(string initTokenXml)
@@ -117,8 +113,7 @@ namespace ConsoleApp1
 
             using HttpResponseMessage response = await client.PostAsync("online/Session/InitToken", requestContent);
             response.EnsureSuccessStatusCode();
-            var res = JsonSerializer.Deserialize<InitTokenResponse>(await response.Content.ReadAsStringAsync());
-            return res;
+            return JsonSerializer.Deserialize<InitTokenResponse>(await response.Content.ReadAsStringAsync());
         }
 
         public async Task<AuthorisationChallengeResponse> AuthorisationChallengeAsync(string nip)
@@ -134,30 +129,26 @@ namespace ConsoleApp1
 
             using HttpResponseMessage response = await client.PostAsync("online/Session/AuthorisationChallenge", jsonContent);
             response.EnsureSuccessStatusCode();
-            var res = JsonSerializer.Deserialize<AuthorisationChallengeResponse>(await response.Content.ReadAsStringAsync());
-            return res;
+            return JsonSerializer.Deserialize<AuthorisationChallengeResponse>(await response.Content.ReadAsStringAsync());
         }
         private string BuildToken(string timeStamp, string apiToken, string pemKeyFile)
         {
             string pem = System.IO.File.ReadAllText(pemKeyFile);
 
             var rsa = RSA.Create();
-            rsa.ImportFromPem(pem.ToCharArray());
+            rsa.ImportFromPem(pem);
 
             DateTimeOffset dateTimeOffset = new DateTimeOffset(DateTime.Parse(timeStamp).ToUniversalTime());
             long miliseconds = dateTimeOffset.ToUnixTimeMilliseconds();
 
-            var encrypted = Convert.ToBase64String(rsa.Encrypt(System.Text.Encoding.UTF8.GetBytes(apiToken + "|" + miliseconds.ToString()), RSAEncryptionPadding.Pkcs1));
-
-            return encrypted;
+            return Convert.ToBase64String(rsa.Encrypt(System.Text.Encoding.UTF8.GetBytes(apiToken + "|" + miliseconds.ToString()), RSAEncryptionPadding.Pkcs1));
         }
 
         public async Task<InvoiceStatusUpoResponse?> InvoiceStatusUpo(string referenceNumber)
         {
             using HttpResponseMessage response = await client.GetAsync(string.Format("common/Status/{0}", referenceNumber));
             response.EnsureSuccessStatusCode();
-            var res = JsonSerializer.Deserialize<InvoiceStatusUpoResponse>(await response.Content.ReadAsStringAsync());
-            return res;
+            return JsonSerializer.Deserialize<InvoiceStatusUpoResponse>(await response.Content.ReadAsStringAsync());
         }
     }
 }

@@ -39,8 +39,8 @@ namespace ConsoleApp1
 
                 stageInfo = "InvoiceStatus";
                 var invoiceStatus = await ksef.InvoiceStatus(resp.sessionToken.token, invoiceSendResponse.elementReferenceNumber);
-                if (invoiceStatus is InvoiceStatusResponse)
-                    FillResultFromResponse(resultList, (InvoiceStatusResponse)invoiceStatus);
+                if (invoiceStatus is InvoiceStatusResponse invoiceStatusResponse)
+                    FillResultFromResponse(resultList, invoiceStatusResponse);
                 else
                     FillResultFromException(resultList, (InvoiceStatusResponseException)invoiceStatus);
 
